@@ -13,7 +13,7 @@ namespace FennoNo.Tests
     /// </summary>
     public class RuleTests
     {
-        const string Cim = "root\\cimv2", Storage = "root\\Microsoft\\Windows\\Storage", Wmi = "root\\wmi";
+        const string Cim = "root\\cimv2", Storage = "root\\Microsoft\\Windows\\Storage";
 
         static Dictionary<string, object> D(object o) { return (Dictionary<string, object>)o; }
 
