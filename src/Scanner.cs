@@ -245,15 +245,15 @@ namespace FennoNo
 
         /// <summary>
         /// Rejects serials that are empty, shorter than four characters, or begin with a common
-        /// firmware filler. The check is a prefix match, so "0000" and any serial that starts with
-        /// "none" are rejected too.
+        /// firmware filler. The check is a prefix match, so any serial that starts with "none" is
+        /// rejected too; zeros are filler only when they are the whole serial, such as "0000".
         /// </summary>
         static bool RealSerial(string s)
         {
             if (Blank(s)) return false;
             s = s.Trim();
             if (s.Length < 4) return false;
-            if (Regex.IsMatch(s, "^(to be filled|default string|system serial|not specified|none|n/a|0+|1234567890?|123456789|chassis serial|o\\.?e\\.?m)",
+            if (Regex.IsMatch(s, "^(to be filled|default string|system serial|not specified|none|n/a|0+$|1234567890?|123456789|chassis serial|o\\.?e\\.?m)",
                 RegexOptions.IgnoreCase)) return false;
             return true;
         }

@@ -59,6 +59,9 @@ namespace FennoNo.Tests
             Assert.Equal("Unknown", Brand(none));
             Assert.Null(none.SerialHash);
             Assert.False(none.Local.ContainsKey("serial_last4"));
+            Assert.Null(Device("LENOVO", "21KV001XUS", "", "", "0000").SerialHash);
+            // A genuine serial that merely begins with a zero is kept.
+            Assert.Equal("6985", Device("LENOVO", "21KV001XUS", "", "", "0471236985").Local["serial_last4"]);
             // Trimmed and upper-cased before hashing; the brand takes part in the hash.
             var dell = Device("Dell Inc.", "Latitude 5440", "", "", " abc1234 ");
             Assert.Equal(Device("Dell Inc.", "Latitude 5440", "", "", "ABC1234").SerialHash, dell.SerialHash);
