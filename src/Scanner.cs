@@ -545,7 +545,7 @@ namespace FennoNo
             {
                 int bus = (int)Long(o, "BusType");
                 // Skip USB, virtual disks and card readers - the drive the device shipped with is internal.
-                if (bus == 7 || bus == 14 || bus == 15 || bus == 16 || bus == 9 || bus == 6 || bus == 4) continue;
+                if (bus == 7 || bus == 14 || bus == 15 || bus == 16 || bus == 9 || bus == 6 || bus == 4 || bus == 12) continue;
 
                 // A DeviceId that is not numeric leaves num at 0.
                 int num;

@@ -189,6 +189,8 @@ namespace FennoNo.Tests
                 disk("4", "KBG40ZNS256G NVMe KIOXIA 256GB", "256060514304", "17", "0");
                 disk("5", "SanDisk Cruzer Blade", "32015679488", "7", "0");
                 disk("6", "ST1000LM035-1RK172", "1000204886016", "11", "2");
+                // A card in the built-in SD reader is not the laptop's own storage.
+                disk("7", "SD Card Reader", "63864569856", "12", "0");
                 lap.Write("PhysicalDrive0-health.hex", Log(0x04, 100, 12, 0));
                 lap.Write("PhysicalDrive2-health.hex", Log(0, 5, 30, 0));
                 lap.Write("PhysicalDrive3-health.hex", Log(0, 100, 112, 0));
