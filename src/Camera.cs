@@ -60,7 +60,7 @@ namespace FennoNo
             [PreserveSig]
             int ConnectionMediaType(IntPtr mediaType);
             [PreserveSig]
-            int QueryPinInfo(out Camera.PIN_INFO info);
+            int QueryPinInfo(out PIN_INFO info);
             [PreserveSig]
             int QueryDirection(out int direction);
             [PreserveSig]
@@ -101,7 +101,7 @@ namespace FennoNo
             [PreserveSig]
             int GetSyncSource(out IntPtr clock);
             [PreserveSig]
-            int EnumPins(out Camera.IEnumPins pins);
+            int EnumPins(out IEnumPins pins);
         }
 
         [ComImport]

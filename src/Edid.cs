@@ -57,7 +57,7 @@ namespace FennoNo
             for (int i = 0; i < 4; i++) d.ReadDtd(e, 54 + i * 18, i == 0);
             // Byte 126 is the declared extension count, capped to the blocks actually present in
             // the data.
-            int n = Math.Min((int)e[126], e.Length / 128 - 1);
+            int n = Math.Min(e[126], e.Length / 128 - 1);
             for (int blk = 1; blk <= n; blk++)
             {
                 int o = blk * 128;
