@@ -114,10 +114,10 @@ namespace FennoNo
             {
                 // Each data block header holds the tag in the top 3 bits and the payload length in
                 // the low 5 bits. The next header is len + 1 bytes on.
-                int extTag = e[p] >> 5, len = e[p] & 0x1F;
+                int tag = e[p] >> 5, len = e[p] & 0x1F;
                 // Extended tag 6 = HDR static metadata; a set TF bit (bit 2 =
                 // SMPTE ST 2084/PQ, bit 3 = HLG) means HDR is declared.
-                if (extTag == 7 && len >= 3 && e[p + 1] == 0x06)
+                if (tag == 7 && len >= 3 && e[p + 1] == 0x06)
                 {
                     byte eotf = e[p + 2];
                     if ((eotf & 0x0C) != 0) Hdr = true;
