@@ -431,7 +431,7 @@ namespace FennoNo
             // Totals installed memory across modules and infers type, speed, ECC and how memory is
             // fitted.
             long total = 0;
-            int ddrType = 0, speed = 0, modules = 0, soldered = 0, slotted = 0;
+            int ddrType = 0, speed = 0, soldered = 0, slotted = 0;
             bool ecc = false, eccKnown = false;
             var list = new List<object>();
 
@@ -474,7 +474,7 @@ namespace FennoNo
             string type = MemoryTypeName(ddrType, speed);
             // LPDDR is treated as soldered even when WMI reports a slotted form factor.
             bool lp = type != null && type.StartsWith("LPDDR", StringComparison.Ordinal);
-            int slotCount = 0, slotUse = 0;
+            int slotCount = 0;
             foreach (var o in Cim("SELECT MemoryDevices, Use, MemoryErrorCorrection FROM Win32_PhysicalMemoryArray"))
             {
                 // Use 3 means system memory; other arrays, such as flash or video memory, are
