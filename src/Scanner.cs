@@ -587,11 +587,11 @@ namespace FennoNo
                 int hs = (int)Long(o, "HealthStatus");
                 // If neither source gave a health dictionary, a new one is made so that at least
                 // the WMI HealthStatus appears.
-                var hh = m["health"] as Dictionary<string, object> ?? new Dictionary<string, object>();
+                var health = m["health"] as Dictionary<string, object> ?? new Dictionary<string, object>();
                 // A status from the NVMe log takes precedence over HealthStatus.
-                if (!hh.ContainsKey("status"))
-                    hh["status"] = hs == 2 ? "failing" : hs == 1 ? "warning" : hs == 0 ? "healthy" : "unknown";
-                m["health"] = hh;
+                if (!health.ContainsKey("status"))
+                    health["status"] = hs == 2 ? "failing" : hs == 1 ? "warning" : hs == 0 ? "healthy" : "unknown";
+                m["health"] = health;
                 media.Add(m);
             }
             report["storage"] = media.OrderBy(x => (int)x["number"]).Cast<object>().ToList();
