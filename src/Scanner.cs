@@ -1115,7 +1115,7 @@ namespace FennoNo
         static void ReadCameras(Dictionary<string, object> report)
         {
             var cameras = new List<string>();
-            bool ir = false, faceKey = false, finger = false;
+            bool ir = false, face = false, finger = false;
             foreach (var d in Pnp())
             {
                 string cls = d["class"], name = d["name"];
@@ -1130,12 +1130,12 @@ namespace FennoNo
                 }
                 if (Eq(cls, "Biometric"))
                 {
-                    if (Regex.IsMatch(name, "Facial|Face", RegexOptions.IgnoreCase)) faceKey = true;
+                    if (Regex.IsMatch(name, "Facial|Face", RegexOptions.IgnoreCase)) face = true;
                     else if (Regex.IsMatch(name, "Fingerprint|Synaptics|Goodix|ELAN|Validity|FPC|Egis", RegexOptions.IgnoreCase)) finger = true;
                 }
             }
             // Face sign-in requires an IR camera, so a facial biometric device implies one.
-            if (faceKey) ir = true;
+            if (face) ir = true;
 
             var cam = new Dictionary<string, object>();
             cam["webcam"] = cameras.Count > 0;
@@ -1155,7 +1155,7 @@ namespace FennoNo
             }
 
             cam["ir_camera"] = ir;
-            cam["face_sign_in"] = faceKey;
+            cam["face_sign_in"] = face;
             cam["fingerprint"] = finger;
             report["camera"] = cam;
         }
