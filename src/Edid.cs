@@ -72,8 +72,8 @@ namespace FennoNo
         {
             // The clock is stored in 10 kHz units, so it is multiplied by 10000 to get Hz. Zero
             // marks a non-timing descriptor.
-            int pixKHz = e[o] | (e[o + 1] << 8);
-            if (pixKHz == 0) return; // monitor-descriptor block
+            int clock10kHz = e[o] | (e[o + 1] << 8);
+            if (clock10kHz == 0) return; // monitor-descriptor block
             // Active and blanking sizes are 12-bit values. The low 8 bits sit in their own byte,
             // and the high 4 bits are a nibble in a shared byte.
             int ha = e[o + 2] | ((e[o + 4] >> 4) << 8);
@@ -82,7 +82,7 @@ namespace FennoNo
             int vb = e[o + 6] | ((e[o + 7] & 0x0F) << 8);
             int wmm = e[o + 12] | ((e[o + 14] >> 4) << 8);
             int hmm = e[o + 13] | ((e[o + 14] & 0x0F) << 8);
-            AddTiming(pixKHz * 10000.0, ha, hb, va, vb, preferred);
+            AddTiming(clock10kHz * 10000.0, ha, hb, va, vb, preferred);
             if (preferred && wmm > 0 && hmm > 0) { WidthMm = wmm; HeightMm = hmm; }
         }
 
