@@ -761,9 +761,9 @@ namespace FennoNo
         static void ReadDisplay(Dictionary<string, object> report)
         {
             string dev = null;
-            // Output technologies counted as built-in panels; 0x80000000 is cast through unchecked
-            // so the value stays positive in a long.
-            var internalTech = new HashSet<long> { 6, 11, 13, unchecked((long)0x80000000U) };
+            // Output technologies counted as built-in panels: LVDS, embedded DisplayPort, embedded
+            // UDI and internal (0x80000000).
+            var internalTech = new HashSet<long> { 6, 11, 13, 0x80000000L };
             foreach (var o in Query("root\\wmi", "SELECT InstanceName, VideoOutputTechnology FROM WmiMonitorConnectionParams"))
             {
                 long tech = Long(o, "VideoOutputTechnology");
